@@ -31,7 +31,7 @@ namespace ControlCompanyModdedMonsters.Adapters
         {
             return ControlCompanyBridge.CreateEnemyAttributes("Don't Touch Me",
                 PluginConfig.DtmWalkSpeed.Value, PluginConfig.DtmRunSpeed.Value, -3f, 1.6f,
-                puppet: true, nonMovingHunting: false);
+                playerControlsRotation: true, useLerpRotation: false);
         }
 
         public override void OnInitialized()

@@ -19,13 +19,13 @@ public class HerobrineAdapter : ModdedEnemyAdapter
     public static object BuildAttributes()
     {
         return ControlCompanyBridge.CreateEnemyAttributes(
-            uniqueName: "Herobrine",
+            name: "Herobrine",
             walkSpeed: PluginConfig.HerobrineWalkSpeed.Value,
             runSpeed: PluginConfig.HerobrineRunSpeed.Value,
-            killRange: -3.5f,
-            enemyWeight: 2.2f,
-            isOutsideEnemy: true,
-            isDaytimeEnemy: true,
+            camDistance: -3.5f,
+            camHeight: 2.2f,
+            playerControlsRotation: true,
+            useLerpRotation: true,
             positionOffset: null);
     }
 

@@ -14,7 +14,7 @@ namespace ControlCompanyModdedMonsters.Adapters
 
         public static object BuildAttributes()
         {
-            return ControlCompanyBridge.CreateEnemyAttributes("Nemo (Clownfish)", 4.5f, 8.5f, -2.6f, 1.3f, isGroundEnemy: true, isWaterEnemy: true);
+            return ControlCompanyBridge.CreateEnemyAttributes("Nemo (Clownfish)", 4.5f, 8.5f, -2.6f, 1.3f, playerControlsRotation: true, useLerpRotation: true);
         }
 
         public override void OnLateUpdate()

@@ -31,13 +31,13 @@ public class OiiaCatAdapter : ModdedEnemyAdapter
     public static object BuildAttributes()
     {
         return ControlCompanyBridge.CreateEnemyAttributes(
-            uniqueName: "OIIA Cat",
+            name: "OIIA Cat",
             walkSpeed: PluginConfig.OiiaCatWalkSpeed.Value,
             runSpeed: PluginConfig.OiiaCatRunSpeed.Value,
-            killRange: -2.8f,
-            enemyWeight: 1.4f,
-            isOutsideEnemy: true,
-            isDaytimeEnemy: true,
+            camDistance: -2.8f,
+            camHeight: 1.4f,
+            playerControlsRotation: true,
+            useLerpRotation: true,
             positionOffset: null);
     }
 

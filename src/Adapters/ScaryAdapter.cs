@@ -15,7 +15,7 @@ namespace ControlCompanyModdedMonsters.Adapters
 
         public static object BuildAttributes()
         {
-            return ControlCompanyBridge.CreateEnemyAttributes("Scary", 5.5f, 11.5f, -3.4f, 2.0f, isGroundEnemy: true, isWaterEnemy: true);
+            return ControlCompanyBridge.CreateEnemyAttributes("Scary", 5.5f, 11.5f, -3.4f, 2.0f, playerControlsRotation: true, useLerpRotation: true);
         }
 
         public override void OnInitialized()

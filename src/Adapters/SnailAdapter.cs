@@ -23,10 +23,10 @@ namespace ControlCompanyModdedMonsters.Adapters
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
                 name: "Immortal Snail",
-                walkSpeedMult: PluginConfig.SnailWalkSpeed.Value,
-                runSpeedMult: PluginConfig.SnailRunSpeed.Value,
-                botAliveTimeExtension: -2.8f,
-                radarSpeedMultiplier: 1.4f);
+                walkSpeed: PluginConfig.SnailWalkSpeed.Value,
+                runSpeed: PluginConfig.SnailRunSpeed.Value,
+                camDistance: -2.8f,
+                camHeight: 1.4f);
         }
 
         // === Wrapper Lifecycle ===

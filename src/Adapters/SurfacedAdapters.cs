@@ -25,10 +25,10 @@ namespace ControlCompanyModdedMonsters.Adapters
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
                 name: "Bruce (Shark)",
-                walkSpeedMult: PluginConfig.BruceWalkSpeed.Value,
-                runSpeedMult: PluginConfig.BruceRunSpeed.Value,
-                botAliveTimeExtension: -4.8f,
-                radarSpeedMultiplier: 2.2f);
+                walkSpeed: PluginConfig.BruceWalkSpeed.Value,
+                runSpeed: PluginConfig.BruceRunSpeed.Value,
+                camDistance: -4.8f,
+                camHeight: 2.2f);
         }
 
         // === Wrapper Lifecycle ===
@@ -135,14 +135,14 @@ namespace ControlCompanyModdedMonsters.Adapters
 
         public static object BuildAttributes()
         {
-            // Unlike Bruce and Snail, these speed multipliers are fixed values, not config
+            // Unlike Bruce and Snail, these speeds are fixed values, not config
             // entries.
             return ControlCompanyBridge.CreateEnemyAttributes(
                 name: "Bell Crab",
-                walkSpeedMult: 4.5f,
-                runSpeedMult: 9.0f,
-                botAliveTimeExtension: -2.6f,
-                radarSpeedMultiplier: 1.3f);
+                walkSpeed: 4.5f,
+                runSpeed: 9.0f,
+                camDistance: -2.6f,
+                camHeight: 1.3f);
         }
 
         // === Wrapper Lifecycle ===
@@ -243,10 +243,10 @@ namespace ControlCompanyModdedMonsters.Adapters
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
                 name: "Sea Horse",
-                walkSpeedMult: 5.5f,
-                runSpeedMult: 10.5f,
-                botAliveTimeExtension: -3.2f,
-                radarSpeedMultiplier: 1.8f);
+                walkSpeed: 5.5f,
+                runSpeed: 10.5f,
+                camDistance: -3.2f,
+                camHeight: 1.8f);
         }
 
         // === Wrapper Lifecycle ===
@@ -338,10 +338,10 @@ namespace ControlCompanyModdedMonsters.Adapters
         {
             return ControlCompanyBridge.CreateEnemyAttributes(
                 name: "Mantis Shrimp",
-                walkSpeedMult: 5.0f,
-                runSpeedMult: 9.5f,
-                botAliveTimeExtension: -3.5f,
-                radarSpeedMultiplier: 1.9f);
+                walkSpeed: 5.0f,
+                runSpeed: 9.5f,
+                camDistance: -3.5f,
+                camHeight: 1.9f);
         }
 
         // === Wrapper Lifecycle ===

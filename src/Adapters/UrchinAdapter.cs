@@ -16,7 +16,7 @@ namespace ControlCompanyModdedMonsters.Adapters
 
         public static object BuildAttributes()
         {
-            return ControlCompanyBridge.CreateEnemyAttributes("Sea Urchin", 3.5f, 7.0f, -2.8f, 1.4f, isGroundEnemy: true, isWaterEnemy: true);
+            return ControlCompanyBridge.CreateEnemyAttributes("Sea Urchin", 3.5f, 7.0f, -2.8f, 1.4f, playerControlsRotation: true, useLerpRotation: true);
         }
 
         public override void OnLateUpdate()
