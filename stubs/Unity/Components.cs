@@ -6,9 +6,11 @@ namespace UnityEngine
 {
     public class Animator : Behaviour
     {
-        private readonly Dictionary<string, object> _parameters = new Dictionary<string, object>();
+        private Dictionary<string, object> _parameters = new Dictionary<string, object>();
 
         public string CurrentState { get; private set; }
+
+        internal override void OnCloned() => _parameters = new Dictionary<string, object>(_parameters);
 
         public void SetBool(string name, bool value) => _parameters[name] = value;
         public void SetFloat(string name, float value) => _parameters[name] = value;

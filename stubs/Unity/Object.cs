@@ -13,7 +13,9 @@ namespace UnityEngine
         internal static readonly List<Object> Live = new List<Object>();
         internal bool destroyed;
 
-        public string name { get; set; } = string.Empty;
+        private string _name = string.Empty;
+
+        public virtual string name { get => _name; set => _name = value; }
 
         public Object()
         {
@@ -112,6 +114,7 @@ namespace UnityEngine
                 var copy = (Component)c.MemberwiseClone();
                 Live.Add(copy);
                 copy.gameObject = go;
+                copy.OnCloned();
                 go.Components.Add(copy);
                 map[c] = copy;
             }
@@ -214,6 +217,13 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
 
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
+
+        /// <summary>Gives a fresh copy of Instantiate its own mutable state.</summary>
+        internal virtual void OnCloned()
+        {
+        }
+
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
@@ -226,8 +236,14 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<Coroutine> Coroutines = new List<Coroutine>();
+        internal List<Coroutine> Coroutines = new List<Coroutine>();
         internal bool started;
+
+        internal override void OnCloned()
+        {
+            Coroutines = new List<Coroutine>();
+            started = false;
+        }
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {

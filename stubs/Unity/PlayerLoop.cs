@@ -122,11 +122,7 @@ namespace UnityEngine
 
         public static event LogCallback logMessageReceived;
 
-        internal static void Write(string message, LogType type)
-        {
-            Console.WriteLine(message);
-            logMessageReceived?.Invoke(message, string.Empty, type);
-        }
+        internal static void Write(string message, LogType type) => logMessageReceived?.Invoke(message, string.Empty, type);
     }
 
     public static class Debug
