@@ -34,9 +34,9 @@ public static class ControlCompanyPatches
     /// </summary>
     private static readonly StaticEnemyMemberSpec[] StaticEnemyMemberSpecs = new StaticEnemyMemberSpec[]
     {
-        new StaticEnemyMemberSpec { PluginGuid = "ModAuthorA.DontTouchMe", TypeName = "DontTouchMe.Assets", MemberName = "EnemyType", IsProperty = false },
-        new StaticEnemyMemberSpec { PluginGuid = "ModAuthorA.HerobrineMod", TypeName = "Kittenji.HerobrineMod.Plugin", MemberName = "EnemyDef", IsProperty = true },
-        new StaticEnemyMemberSpec { PluginGuid = "modauthorb.slendermanmod", TypeName = "SlendermanMod.Plugin", MemberName = "SlendermanEnemy", IsProperty = false },
+        new StaticEnemyMemberSpec { PluginGuid = "Kittenji.DontTouchMe", TypeName = "DontTouchMe.Assets", MemberName = "EnemyType", IsProperty = false },
+        new StaticEnemyMemberSpec { PluginGuid = "Kittenji.HerobrineMod", TypeName = "Kittenji.HerobrineMod.Plugin", MemberName = "EnemyDef", IsProperty = true },
+        new StaticEnemyMemberSpec { PluginGuid = "sparble.slendermanmod", TypeName = "SlendermanMod.Plugin", MemberName = "SlendermanEnemy", IsProperty = false },
     };
 
     private static bool _staticMembersResolved;

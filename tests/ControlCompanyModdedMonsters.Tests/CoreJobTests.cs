@@ -102,6 +102,23 @@ public class CoreJobTests
     }
 
     [Fact]
+    public void SpawnLists_TakeTheStaticEnemyTypesOfModsFoundThroughTheirPlugins()
+    {
+        EnemyType original = DontTouchMe.Assets.EnemyType;
+        try
+        {
+            DontTouchMe.Assets.EnemyType = WorldFixture.MakeEnemyType<TestModdedEnemyAI>("Late arrival", false);
+            ControlCenter.Instance.StartOfRoundInitialization();
+            Assert.NotNull(_world.Find("allIndoorEnemies", "Late arrival"));
+        }
+        finally
+        {
+            DontTouchMe.Assets.EnemyType = original;
+            ControlCenter.Instance.StartOfRoundInitialization();
+        }
+    }
+
+    [Fact]
     public void SpawnLists_SkipDuplicatesByPrefabOrNameAndUnregisteredPrefabs()
     {
         Assert.Single(((System.Collections.IList)AccessTools.Field(typeof(ControlCenter), "allIndoorEnemies").GetValue(ControlCenter.Instance))

@@ -45,6 +45,7 @@ public sealed class WorldFixture
 
     public WorldFixture()
     {
+        Application.logMessageReceived += (message, _, _) => UnityLog.Add(message);
         Root = Path.Combine(Path.GetTempPath(), "ccmm-tests-" + Guid.NewGuid().ToString("N"));
         Chainloader.Initialize(Root);
         new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
@@ -74,6 +75,7 @@ public sealed class WorldFixture
     }
 
     public string Root { get; }
+    public System.Collections.Generic.List<string> UnityLog { get; } = new();
     public string ConfigPath => Path.Combine(Root, "BepInEx", "config", PluginGuid + ".cfg");
     public string Log => File.ReadAllText(Path.Combine(Root, "BepInEx", "LogOutput.log"));
     public string FailedLoadLog { get; }
@@ -88,6 +90,15 @@ public sealed class WorldFixture
             player.isPlayerDead = player.inSpecialAnimation = false;
             player.health = 100;
             player.transform.position = new Vector3(0f, 0f, 50f + player.playerClientId * 10f);
+        }
+    }
+
+    /// <summary>Runs the frame loop for the given time, 0.05 s a frame.</summary>
+    public static void Run(float seconds)
+    {
+        for (float t = 0f; t < seconds - 0.001f; t += 0.05f)
+        {
+            PlayerLoop.Tick(0.05f);
         }
     }
 

@@ -46,6 +46,8 @@ namespace DontTouchMe
             {
                 Disguise.transform.GetChild(i).gameObject.SetActive(i == disguise);
             }
+
+            Debug.Log($"Don't Touch Me shows up at {position} as {(disguise >= 0 ? Disguise.transform.GetChild(disguise).name : "the red button")}");
         }
 
         public void StartAttack(bool outside)
