@@ -8,8 +8,6 @@ namespace UnityEngine
     {
         private Dictionary<string, object> _parameters = new Dictionary<string, object>();
 
-        public string CurrentState { get; private set; }
-
         internal override void OnCloned() => _parameters = new Dictionary<string, object>(_parameters);
 
         public void SetBool(string name, bool value) => _parameters[name] = value;
@@ -22,7 +20,6 @@ namespace UnityEngine
 
         public void Play(string stateName)
         {
-            CurrentState = stateName;
             Debug.Log($"{gameObject.name} animator: plays {stateName}");
         }
     }

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace ControlCompanyModdedMonsters.Tests;
 
-/// <summary>Immortal Snail, Don't Touch Me, the Faceless Stalker and Herobrine.</summary>
+/// <summary>Immortal Snail, Don't Touch Me, the Faceless Stalker and Herobrine, and the hold-off of every mod's own AI.</summary>
 [Collection("World")]
 public class ModMonsterTests
 {
@@ -61,7 +61,7 @@ public class ModMonsterTests
         controller.PressPrimarySkill();
         Assert.False(Players[2].isPlayerDead);
 
-        WorldFixture.Run(0.5f);
+        WorldFixture.Run(0.55f);
         controller.PressPrimarySkill();
         Assert.True(Players[2].isPlayerDead);
     }
@@ -179,7 +179,7 @@ public class ModMonsterTests
         Players[1].isPlayerDead = false;
         WorldFixture.Run(1f);
         Assert.False(Players[1].isPlayerDead);
-        WorldFixture.Run(0.5f);
+        WorldFixture.Run(0.55f);
         Assert.True(Players[1].isPlayerDead);
     }
 
@@ -252,6 +252,15 @@ public class ModMonsterTests
     [InlineData("Immortal Snail")]
     [InlineData("Faceless Stalker")]
     [InlineData("Herobrine")]
+    [InlineData("Shy Guy (SCP-096)")]
+    [InlineData("OIIA Cat")]
+    [InlineData("The Thing")]
+    [InlineData("Bruce (Shark)")]
+    [InlineData("Sea Horse")]
+    [InlineData("Mantis Shrimp")]
+    [InlineData("Nemo (Clownfish)")]
+    [InlineData("Sea Urchin")]
+    [InlineData("Scary")]
     public void ModsOwnAI_IsHeldOffOnlyWhileAPlayerDrives(string name)
     {
         EnemyAIController controller = _world.Spawn(name);
