@@ -31,7 +31,7 @@ round.allPlayerScripts = playerPositions.Select((position, i) =>
 new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>().localPlayerController = round.allPlayerScripts[0];
 
 // The moon's own enemies: two of the base game's.
-var level = new SelectableLevel { PlanetName = "Experimentation" };
+var level = new SelectableLevel();
 level.Enemies.Add(BaseGameEnemy("Hoarding bug", false));
 level.OutsideEnemies.Add(BaseGameEnemy("Baboon hawk", true));
 round.levels = new[] { level };
@@ -142,7 +142,7 @@ void PrintState()
     if (ai != null)
     {
         Console.WriteLine($"enemy: {ai.enemyType.enemyName} at {ai.transform.position}, state {ai.currentBehaviourStateIndex}, owner {ai.OwnerClientId}, " +
-            $"{(controller.IsAIControlled ? "AI" : "player")} in control, primary \"{controller.GetPrimarySkillName()}\", secondary \"{controller.GetSecondarySkillName()}\"");
+            $"{(ControlCompanyModdedMonsters.Core.ControlCompanyBridge.IsAIControlled(controller) ? "AI" : "player")} in control, primary \"{controller.GetPrimarySkillName()}\", secondary \"{controller.GetSecondarySkillName()}\"");
     }
     else if (controller != null)
     {
@@ -174,5 +174,5 @@ SpawnableEnemyWithRarity BaseGameEnemy(string name, bool outside)
     ai.enemyType.enemyPrefab = prefab;
     ai.enemyType.isOutsideEnemy = outside;
     NetworkManager.Singleton.AddNetworkPrefab(prefab);
-    return new SpawnableEnemyWithRarity { enemyType = ai.enemyType, rarity = 50 };
+    return new SpawnableEnemyWithRarity { enemyType = ai.enemyType };
 }

@@ -14,7 +14,7 @@ namespace BepInEx.Bootstrap
     public static class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        public static GameObject ManagerObject { get; private set; }
+        private static GameObject _managerObject;
 
         public static void Initialize(string gameRoot) => Paths.BepInExRootPath = Path.Combine(Path.GetFullPath(gameRoot), "BepInEx");
 
@@ -36,7 +36,7 @@ namespace BepInEx.Bootstrap
             }
 
             PluginInfos.Clear();
-            ManagerObject = new GameObject("BepInEx_Manager");
+            _managerObject = new GameObject("BepInEx_Manager");
             var visited = new HashSet<string>();
             foreach (string guid in found.Keys.OrderBy(g => g, StringComparer.Ordinal))
             {
@@ -72,7 +72,7 @@ namespace BepInEx.Bootstrap
             PluginInfos[guid] = info;
             try
             {
-                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(info.PluginType);
+                info.Instance = (BaseUnityPlugin)_managerObject.AddComponent(info.PluginType);
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, description);
+            var entry = new ConfigEntry<T>(section, key, defaultValue, description);
             if (_saved.TryGetValue((section, key), out string text))
             {
                 try
@@ -85,9 +85,8 @@ namespace BepInEx.Configuration
 
     public abstract class ConfigEntryBase
     {
-        protected ConfigEntryBase(ConfigFile file, string section, string key, object defaultValue, string description, Type settingType)
+        protected ConfigEntryBase(string section, string key, object defaultValue, string description, Type settingType)
         {
-            ConfigFile = file;
             Section = section;
             Key = key;
             DefaultValue = defaultValue;
@@ -95,7 +94,6 @@ namespace BepInEx.Configuration
             SettingType = settingType;
         }
 
-        public ConfigFile ConfigFile { get; }
         public string Section { get; }
         public string Key { get; }
         public object DefaultValue { get; }
@@ -106,8 +104,8 @@ namespace BepInEx.Configuration
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, string description)
-            : base(file, section, key, defaultValue, description, typeof(T))
+        internal ConfigEntry(string section, string key, T defaultValue, string description)
+            : base(section, key, defaultValue, description, typeof(T))
         {
             Value = defaultValue;
         }

@@ -76,7 +76,9 @@ namespace ControlCompany.Core
         private List<ControllableEnemy> outdoorEnemiesOfLevel = new List<ControllableEnemy>();
         private List<ControllableEnemy> allIndoorEnemies = new List<ControllableEnemy>();
         private List<ControllableEnemy> allOutdoorEnemies = new List<ControllableEnemy>();
+#pragma warning disable CS0169 // Set by ControlCompany's ghost as it walks in and out; the stand-in world has no indoors.
         private bool isGhostIndoors;
+#pragma warning restore CS0169
 
         private void Awake() => Instance = this;
 
@@ -197,8 +199,6 @@ namespace ControlCompany.Core
         public void ReleaseSecondarySkill() => Use(ReleaseSecondarySkillAction);
 
         public void ToggleAIControl() => Use(isAIControlled ? (System.Action)ToggleAIControlFalse : ToggleAIControlTrue);
-
-        public bool IsAIControlled => isAIControlled;
 
         private void Use(System.Action action)
         {

@@ -20,7 +20,6 @@ public class EnemyType : ScriptableObject
 public class SpawnableEnemyWithRarity
 {
     public EnemyType enemyType;
-    public int rarity;
 }
 
 public class EnemyAI : NetworkBehaviour

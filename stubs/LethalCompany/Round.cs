@@ -61,7 +61,6 @@ public class DeadBodyInfo : MonoBehaviour
 
 public class SelectableLevel
 {
-    public string PlanetName;
     public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> OutsideEnemies = new List<SpawnableEnemyWithRarity>();
     public List<SpawnableEnemyWithRarity> DaytimeEnemies = new List<SpawnableEnemyWithRarity>();

@@ -13,7 +13,6 @@ namespace UnityEngine
         public void SetBool(string name, bool value) => _parameters[name] = value;
         public void SetFloat(string name, float value) => _parameters[name] = value;
         public void SetInteger(string name, int value) => _parameters[name] = value;
-        public void SetTrigger(string name) => Debug.Log($"{gameObject.name} animator: trigger {name}");
         public bool GetBool(string name) => _parameters.TryGetValue(name, out object v) && (bool)v;
         public float GetFloat(string name) => _parameters.TryGetValue(name, out object v) ? (float)v : 0f;
         public int GetInteger(string name) => _parameters.TryGetValue(name, out object v) ? (int)v : 0;

@@ -55,13 +55,11 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         public ulong OwnerClientId { get; private set; }
-        public bool IsSpawned { get; private set; }
 
         public void Spawn(bool destroyWithScene = false) => SpawnWithOwnership(0, destroyWithScene);
 
         public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
         {
-            IsSpawned = true;
             OwnerClientId = clientId;
         }
 

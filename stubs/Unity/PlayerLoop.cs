@@ -112,8 +112,7 @@ namespace UnityEngine
     public enum LogType
     {
         Error,
-        Warning = 2,
-        Log
+        Log = 3
     }
 
     public static class Application
@@ -128,7 +127,6 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) => Application.Write(message?.ToString(), LogType.Log);
-        public static void LogWarning(object message) => Application.Write(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Write(message?.ToString(), LogType.Error);
     }
 }

@@ -59,7 +59,7 @@ public sealed class WorldFixture
         PatchedAfterFailedLoad = Harmony.GetAllPatchedMethods().Any();
 
         // Every enemy type exists before the first round, as the game's assets do.
-        var level = new SelectableLevel { PlanetName = "Test Moon" };
+        var level = new SelectableLevel();
         level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = MakeEnemyType<EnemyAI>("Hoarding bug", false) });
         level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = MakeEnemyType<TestModdedEnemyAI>("Crawler", false) });
         MakeEnemyType<TestModdedEnemyAI>("Lurker", true);
