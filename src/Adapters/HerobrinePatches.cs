@@ -125,10 +125,9 @@ public static class HerobrinePatches
             if (forceAddonVisibility && __instance.currentBehaviourStateIndex == 2)
             {
                 PlayerControllerB haunted = HerobrineReflection.GetHauntingPlayer(__instance);
-                PlayerControllerB[] allPlayers = StartOfRound.Instance?.allPlayerScripts;
-                PlayerControllerB localPlayer = allPlayers != null && allPlayers.Length > 0 ? allPlayers[0] : null;
+                PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;
 
-                // Applies only when the haunted player is not the first entry in allPlayerScripts.
+                // Applies only when the haunted player is not the local player.
                 // In every other case the native Update runs.
                 if (haunted != null && localPlayer != null && haunted != localPlayer)
                 {

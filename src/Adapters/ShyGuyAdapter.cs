@@ -133,7 +133,7 @@ public class ShyGuyAdapter : ModdedEnemyAdapter
         }
 
         // Prying the ship door beats standing up, which beats sitting down.
-        if (ShyGuyReflection.InvokeIsNearShipDoor(EnemyAI) || ShyGuyReflection.InvokeCanStartPrying(EnemyAI))
+        if (ShyGuyReflection.InvokeIsNearShipDoor(EnemyAI) && ShyGuyReflection.InvokeCanStartPrying(EnemyAI))
         {
             ShyGuyReflection.InvokeBeginPryOpenDoor(EnemyAI);
             return;

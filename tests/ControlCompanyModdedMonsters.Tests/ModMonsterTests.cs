@@ -227,8 +227,9 @@ public class ModMonsterTests
         try
         {
             NetworkManager.Singleton.StartClient(1);
+            GameNetworkManager.Instance.localPlayerController = Players[1];
             PlayerLoop.Tick(0.05f);
-            herobrine.hauntingPlayer = Players[2];
+            herobrine.hauntingPlayer = Players[0];
             herobrine.SwitchToBehaviourStateOnLocalClient(2);
             herobrine.serverPosition = new Vector3(10f, 0f, 0f);
 
@@ -236,6 +237,13 @@ public class ModMonsterTests
             Assert.True(herobrine.MainRenderer.enabled);
             Assert.Equal(6f, herobrine.transform.position.x, 3);
 
+            // The haunted client runs the add-on's own Update, which sets no walk animation.
+            herobrine.hauntingPlayer = Players[1];
+            herobrine.creatureAnimator.SetBool("Walk", false);
+            PlayerLoop.Tick(0.05f);
+            Assert.False(herobrine.creatureAnimator.GetBool("Walk"));
+
+            herobrine.hauntingPlayer = Players[0];
             PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value = false;
             PlayerLoop.Tick(0.05f);
             Assert.False(herobrine.MainRenderer.enabled);
@@ -243,6 +251,7 @@ public class ModMonsterTests
         finally
         {
             PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value = true;
+            GameNetworkManager.Instance.localPlayerController = Players[0];
             NetworkManager.Singleton.StartHost();
             UnityEngine.Object.Destroy(herobrine.gameObject);
         }

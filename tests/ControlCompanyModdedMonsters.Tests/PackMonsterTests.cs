@@ -80,7 +80,7 @@ public class PackMonsterTests
         Assert.False(shyGuy.pryingOpenDoor);
 
         controller.PressSecondarySkill();
-        shyGuy.transform.position = new Vector3(0f, 0f, -25f);
+        shyGuy.transform.position = new Vector3(0f, 0f, -28f);
         shyGuy.SwitchToBehaviourStateOnLocalClient(2);
         controller.PressSecondarySkill();
         Assert.True(shyGuy.pryingOpenDoor);

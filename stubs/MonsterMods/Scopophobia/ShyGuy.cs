@@ -49,7 +49,7 @@ namespace ShyGuy.AI
 
         public bool IsNearShipDoor() => Vector3.Distance(transform.position, ShipDoorPosition) <= 3f;
 
-        public bool CanStartPrying() => currentBehaviourStateIndex == 2 && !pryingOpenDoor && Vector3.Distance(transform.position, ShipDoorPosition) <= 6f;
+        public bool CanStartPrying() => currentBehaviourStateIndex == 2 && !pryingOpenDoor;
 
         public override void Update()
         {
