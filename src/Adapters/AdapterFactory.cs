@@ -5,12 +5,12 @@ using UnityEngine;
 
 namespace ControlCompanyModdedMonsters.Adapters
 {
-        /// <summary>
-        /// Connects enemy AI types from other mods to their adapters, display names and attribute
-        /// builders. All three tables use the same full type names, so an enemy added to one table
-        /// must be added to the other two.
-        /// </summary>
-        public static class AdapterFactory
+    /// <summary>
+    /// Connects enemy AI types from other mods to their adapters, display names and attribute
+    /// builders. All three tables use the same full type names, so an enemy added to one table
+    /// must be added to the other two.
+    /// </summary>
+    public static class AdapterFactory
     {
         private delegate ModdedEnemyAdapter AdapterCreator(GameObject controllerGo);
 

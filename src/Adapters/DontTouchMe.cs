@@ -8,12 +8,12 @@ using UnityEngine;
 
 namespace ControlCompanyModdedMonsters.Adapters
 {
-        /// <summary>
-        /// Steers the Don't Touch Me entity entirely through reflection. Primary triggers its
-        /// attack and secondary cycles its disguise. The owner pushes pose and disguise to clients
-        /// through the entity's own spawn RPC.
-        /// </summary>
-        public class DontTouchMeAdapter : ModdedEnemyAdapter
+    /// <summary>
+    /// Steers the Don't Touch Me entity entirely through reflection. Primary triggers its
+    /// attack and secondary cycles its disguise. The owner pushes pose and disguise to clients
+    /// through the entity's own spawn RPC.
+    /// </summary>
+    public class DontTouchMeAdapter : ModdedEnemyAdapter
     {
         /// <summary>
         /// -1 means the default disguise. Values from 0 to count-1 index the children of the
@@ -201,11 +201,11 @@ namespace ControlCompanyModdedMonsters.Adapters
         }
     }
 
-        /// <summary>
-        /// Holds reflected members of the Don't Touch Me mod. If a member is not found, its getter
-        /// returns false or 0 and its invoker does nothing.
-        /// </summary>
-        internal static class DontTouchMeReflection
+    /// <summary>
+    /// Holds reflected members of the Don't Touch Me mod. If a member is not found, its getter
+    /// returns false or 0 and its invoker does nothing.
+    /// </summary>
+    internal static class DontTouchMeReflection
     {
         public static Type DtmAIType { get; private set; }
         public static Type DtmPluginType { get; private set; }

@@ -111,7 +111,7 @@ public class HerobrineAdapter : ModdedEnemyAdapter
         }
 
         var lookAt = HerobrineReflection.GetEntityLookAt(EnemyAI);
-        if (lookAt != null && lookAt.enabled) 
+        if (lookAt != null && lookAt.enabled)
         {
             lookAt.enabled = false;
         }

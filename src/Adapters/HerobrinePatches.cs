@@ -148,9 +148,9 @@ public static class HerobrinePatches
                     __instance.transform.eulerAngles = euler;
 
                     var lookAt = HerobrineReflection.GetEntityLookAt(__instance);
-                    if (lookAt != null && lookAt.enabled) 
+                    if (lookAt != null && lookAt.enabled)
                     {
-                    lookAt.enabled = false;
+                        lookAt.enabled = false;
                     }
 
                     HerobrineReflection.InvokeSetEnemyVisible(__instance, true);
