@@ -119,10 +119,9 @@ public static class HerobrinePatches
 
         // Applies only on a client that is neither host nor owner, and only while client id 0 owns
         // the enemy.
-        if (!__instance.IsHost && !__instance.IsOwner && __instance.OwnerClientId == (ulong)0)
+        if (!__instance.IsHost && !__instance.IsOwner && __instance.OwnerClientId == 0)
         {
-            bool forceAddonVisibility = PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value;
-            if (forceAddonVisibility && __instance.currentBehaviourStateIndex == 2)
+            if (PluginConfig.HerobrineVisibleToAllClientsWithAddon.Value && __instance.currentBehaviourStateIndex == 2)
             {
                 PlayerControllerB haunted = HerobrineReflection.GetHauntingPlayer(__instance);
                 PlayerControllerB localPlayer = GameNetworkManager.Instance?.localPlayerController;

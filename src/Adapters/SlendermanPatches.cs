@@ -4,7 +4,7 @@ using ControlCompanyModdedMonsters.Core;
 namespace ControlCompanyModdedMonsters.Adapters
 {
     /// <summary>
-    /// Harmony glue for AdventureSlender.SlenderAI.
+    /// Harmony glue for SlendermanMod.SlendermanEnemyAI.
     ///
     ///   1. Start() postfix -- on the server, tells an attached adapter that the native setup has
     ///      finished, or remembers the instance when it started during a spawn before the adapter
@@ -53,11 +53,11 @@ namespace ControlCompanyModdedMonsters.Adapters
             // native Start result untouched.
             if (!__instance.IsServer) return;
             if (ControlledEnemyTracker.TryGet(__instance, out var adapter)
-                && adapter is SlendermanAdapter sa)
+                && adapter is SlendermanAdapter slenderman)
             {
                 // Returning here keeps an instance that already has its adapter out of the
                 // started-during-spawn set.
-                sa.OnNativeStartCompleted();
+                slenderman.OnNativeStartCompleted();
                 return;
             }
 
@@ -91,9 +91,9 @@ namespace ControlCompanyModdedMonsters.Adapters
                 || adapter.IsAIControlled)
                 return true;
 
-            if (adapter is SlendermanAdapter sa)
+            if (adapter is SlendermanAdapter slenderman)
             {
-                sa.HandleCollision(other);
+                slenderman.HandleCollision(other);
                 // Returning false suppresses the native handler, so only the adapter's response to
                 // the contact happens.
                 return false;

@@ -60,11 +60,11 @@ namespace ControlCompanyModdedMonsters.Adapters
             if (EnemyAI == null) return;
 
             // Restore the agent with the snail's configured speed, then let it pick a target again.
-            var spd = SnailReflection.GetConfiguredSpeed();
+            var speed = SnailReflection.GetConfiguredSpeed();
             // The agent gets the snail's own configured speed, not the controller's original
             // speed. Only the angular speed comes from the controller.
             var angSpeed = ControlCompanyBridge.GetOriginalAgentAngularSpeed(EnemyAIController);
-            EnemySyncHelper.RestoreAgent(Agent, EnemyAI.transform.position, spd, angSpeed);
+            EnemySyncHelper.RestoreAgent(Agent, EnemyAI.transform.position, speed, angSpeed);
             // This asks the server to choose a target again, so the AI doesn't keep the target the
             // player picked.
             SnailReflection.InvokeRefreshTargetServerRpc(EnemyAI);
@@ -117,7 +117,7 @@ namespace ControlCompanyModdedMonsters.Adapters
             }
         }
 
-        // === Templates ===
+        // === Skill Names ===
 
         public override string GetPrimarySkillName() => "Touch / Kill Nearby";
         public override string GetSecondarySkillName() => $"Cycle AI Target ({_targetName})";
@@ -281,9 +281,9 @@ namespace ControlCompanyModdedMonsters.Adapters
                 || adapter.IsAIControlled)
                 return true;
 
-            if (adapter is SnailAdapter sa)
+            if (adapter is SnailAdapter snail)
             {
-                sa.TryKillOnCollision(other);
+                snail.TryKillOnCollision(other);
                 // Returning false suppresses the native contact handler, so a kill happens only
                 // through TryKillOnCollision's checks.
                 return false;

@@ -45,11 +45,10 @@ namespace ControlCompanyModdedMonsters.Adapters
             if (EnemyAI.creatureAnimator != null)
             {
                 // Drive the animator from the controller's velocity while the agent is frozen.
-                var velocity = ControlCompanyBridge.GetControllerVelocity(EnemyAIController);
                 // Speed is the magnitude of the controller velocity. For example, a velocity of
                 // (3, 0, 4) gives 5.
-                var spd = velocity.magnitude;
-                EnemyAI.creatureAnimator.SetFloat("Speed", spd);
+                var speed = ControlCompanyBridge.GetControllerVelocity(EnemyAIController).magnitude;
+                EnemyAI.creatureAnimator.SetFloat("Speed", speed);
             }
 
             EnemySyncHelper.TickHostSync(EnemyAI, ref _syncTimer, 0.08f);
@@ -260,8 +259,8 @@ namespace ControlCompanyModdedMonsters.Adapters
 
             if (EnemyAI.creatureAnimator != null)
             {
-                var spd = ControlCompanyBridge.GetControllerVelocity(EnemyAIController).magnitude;
-                EnemyAI.creatureAnimator.SetFloat("MoveZ", spd);
+                var speed = ControlCompanyBridge.GetControllerVelocity(EnemyAIController).magnitude;
+                EnemyAI.creatureAnimator.SetFloat("MoveZ", speed);
             }
 
             EnemySyncHelper.TickHostSync(EnemyAI, ref _syncTimer, 0.08f);
@@ -355,8 +354,8 @@ namespace ControlCompanyModdedMonsters.Adapters
 
             if (EnemyAI.creatureAnimator != null)
             {
-                var spd = ControlCompanyBridge.GetControllerVelocity(EnemyAIController).magnitude;
-                EnemyAI.creatureAnimator.SetFloat("MoveZ", spd);
+                var speed = ControlCompanyBridge.GetControllerVelocity(EnemyAIController).magnitude;
+                EnemyAI.creatureAnimator.SetFloat("MoveZ", speed);
             }
 
             EnemySyncHelper.TickHostSync(EnemyAI, ref _syncTimer, 0.08f);

@@ -17,19 +17,19 @@ namespace ControlCompanyModdedMonsters.Adapters
             // Nothing is patched when none of the add-on types loaded.
             if (!SurfacedReflection.Initialize()) return false;
 
-            HarmonyMethod updateSuppress = new HarmonyMethod(typeof(SurfacedPatches), nameof(SuppressWhileControlledPrefix));
+            HarmonyMethod suppressWhileControlled = new HarmonyMethod(typeof(SurfacedPatches), nameof(SuppressWhileControlledPrefix));
 
             // The bell crab is left out here because its Update needs the attached check below.
             var types = new[] { SurfacedReflection.BruceAIType, SurfacedReflection.HorseAIType, SurfacedReflection.MantisshrimpAIType, SurfacedReflection.NemoAIType, SurfacedReflection.UrchinAIType, SurfacedReflection.ScaryAIType };
-            foreach (var t in types)
+            foreach (var type in types)
             {
                 // Types whose add-on is absent are skipped, and so is any method that is not
                 // found.
-                if (t == null) continue;
-                MethodInfo update = AccessTools.Method(t, "Update");
-                MethodInfo doInterval = AccessTools.Method(t, "DoAIInterval");
-                if (update != null) harmony.Patch(update, prefix: updateSuppress);
-                if (doInterval != null) harmony.Patch(doInterval, prefix: updateSuppress);
+                if (type == null) continue;
+                MethodInfo update = AccessTools.Method(type, "Update");
+                MethodInfo doInterval = AccessTools.Method(type, "DoAIInterval");
+                if (update != null) harmony.Patch(update, prefix: suppressWhileControlled);
+                if (doInterval != null) harmony.Patch(doInterval, prefix: suppressWhileControlled);
             }
 
             if (SurfacedReflection.BellCrabAIType != null)
@@ -37,7 +37,7 @@ namespace ControlCompanyModdedMonsters.Adapters
                 MethodInfo update = AccessTools.Method(SurfacedReflection.BellCrabAIType, "Update");
                 MethodInfo doInterval = AccessTools.Method(SurfacedReflection.BellCrabAIType, "DoAIInterval");
                 if (update != null) harmony.Patch(update, prefix: new HarmonyMethod(typeof(SurfacedPatches), nameof(BellCrabUpdatePrefix)));
-                if (doInterval != null) harmony.Patch(doInterval, prefix: updateSuppress);
+                if (doInterval != null) harmony.Patch(doInterval, prefix: suppressWhileControlled);
             }
 
             if (SurfacedReflection.UrchinAIType != null)
@@ -68,12 +68,12 @@ namespace ControlCompanyModdedMonsters.Adapters
             // While controlled, collisions with a null collider are dropped.
             if (other == null) return false;
 
-            PlayerControllerB p = other.gameObject.GetComponent<PlayerControllerB>();
+            PlayerControllerB player = other.gameObject.GetComponent<PlayerControllerB>();
             PlayerControllerB local = GameNetworkManager.Instance?.localPlayerController;
             // While controlled, contact is ignored for anything that is not a player, for the
             // local player and for a dead one. If no local player exists, only the other checks
             // apply.
-            if (p == null || (local != null && p == local) || p.isPlayerDead) return false;
+            if (player == null || (local != null && player == local) || player.isPlayerDead) return false;
             return true;
         }
     }

@@ -426,10 +426,10 @@ public static class ControlCompanyPatches
 
             try
             {
-                Assembly? asml = info?.Instance?.GetType().Assembly;
+                Assembly? assembly = info?.Instance?.GetType().Assembly;
                 // Falls back to searching all loaded assemblies when the plugin's own assembly
                 // does not contain the type.
-                Type? targetType = asml?.GetType(spec.TypeName, throwOnError: false) ?? AccessTools.TypeByName(spec.TypeName);
+                Type? targetType = assembly?.GetType(spec.TypeName, throwOnError: false) ?? AccessTools.TypeByName(spec.TypeName);
                 if (targetType is null)
                 {
                     continue;
@@ -484,11 +484,11 @@ public static class ControlCompanyPatches
             return set;
         }
 
-        foreach (Unity.Netcode.NetworkPrefab network in prefabs)
+        foreach (Unity.Netcode.NetworkPrefab networkPrefab in prefabs)
         {
-            if (network?.Prefab != null)
+            if (networkPrefab?.Prefab != null)
             {
-                set.Add(network.Prefab);
+                set.Add(networkPrefab.Prefab);
             }
         }
 
@@ -591,10 +591,9 @@ public static class ControlCompanyPatches
             return true;
         }
 
-        ulong hostClient = host.actualClientId;
         // Any handover to a non-host client is refused. Returning false skips the original method,
         // so the enemy keeps its current owner.
-        return newOwnerClientId == hostClient;
+        return newOwnerClientId == host.actualClientId;
     }
 
     // ---------- EnemyAIController patches ----------
