@@ -1,5 +1,4 @@
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using ControlCompanyModdedMonsters.Adapters;
 using ControlCompanyModdedMonsters.Core;
@@ -7,7 +6,6 @@ using ControlCompanyModdedMonsters.Patches;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
-using UnityEngine;
 
 namespace ControlCompanyModdedMonsters
 {

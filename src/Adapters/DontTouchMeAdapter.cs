@@ -3,7 +3,6 @@ using System.Reflection;
 using ControlCompanyModdedMonsters.Core;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace ControlCompanyModdedMonsters.Adapters

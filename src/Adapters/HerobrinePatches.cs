@@ -1,7 +1,6 @@
 using ControlCompanyModdedMonsters.Core;
 using GameNetcodeStuff;
 using HarmonyLib;
-using Unity.Netcode;
 using UnityEngine;
 
 namespace ControlCompanyModdedMonsters.Adapters;

@@ -1,9 +1,6 @@
 using System.Reflection;
-using BepInEx.Logging;
 using ControlCompanyModdedMonsters.Core;
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.AI;
 
 namespace ControlCompanyModdedMonsters.Adapters;
 

@@ -1,7 +1,6 @@
 using ControlCompanyModdedMonsters.Core;
 using GameNetcodeStuff;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace ControlCompanyModdedMonsters.Adapters
 {

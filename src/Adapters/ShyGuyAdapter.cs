@@ -1,11 +1,9 @@
 using System;
 using System.Reflection;
-using BepInEx.Logging;
 using ControlCompanyModdedMonsters.Core;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace ControlCompanyModdedMonsters.Adapters;
 

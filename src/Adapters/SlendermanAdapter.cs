@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Logging;
 using ControlCompanyModdedMonsters.Core;
 using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.AI;
 
 namespace ControlCompanyModdedMonsters.Adapters;
 

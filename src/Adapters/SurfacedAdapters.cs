@@ -1,7 +1,3 @@
-using System;
-using GameNetcodeStuff;
-using HarmonyLib;
-using UnityEngine;
 using ControlCompanyModdedMonsters.Core;
 
 namespace ControlCompanyModdedMonsters.Adapters

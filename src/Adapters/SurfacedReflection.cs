@@ -1,6 +1,5 @@
 using System;
 using System.Reflection;
-using GameNetcodeStuff;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
